@@ -8,8 +8,10 @@ internal class Settings {
     public float SceneSeconds = 20f;                                 // length of one scene
 }
 
-/// <summary>One heart's pose: position, rotation, half-size, glow, how calm its spin is, and its kind's
-/// action (burst or kiss).</summary>
+/// <summary>
+/// One heart's pose: position, rotation, half-size, glow, how calm its spin is, and its kind's action
+/// (burst or kiss).
+/// </summary>
 internal struct Pose {
     public V3 P; public Q R; public float S, Glow, Calm, A;
 }

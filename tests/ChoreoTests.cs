@@ -105,7 +105,7 @@ public class ChoreoTests {
 
     // ---- settings
 
-    // Job 8: a smaller DensityScale gives more, smaller hearts; SceneSeconds sets the scene length.
+    // Job 8: a smaller DensityScale gives more hearts; SceneSeconds sets the scene length.
     [Fact]
     public void SettingsSetDensityAndSceneLength() {
         var dense = new Choreo(ASP, new Settings { DensityScale = 0.5f, SceneSeconds = 10 });
