@@ -20,7 +20,7 @@ public class ChoreoTests {
 
     // ---- scenes
 
-    // Job 3: scene 1's rows reach every corner, and the beat reaches hearts at different times.
+    // Scene 1's rows reach every corner, and the beat reaches hearts at different times.
     [Fact]
     public void FloatsCoverTheScreenAndBeatAsAWave() {
         Pose[] p = At(5);
@@ -30,7 +30,7 @@ public class ChoreoTests {
         Assert.True(glow.Max() > 0.5f && glow.Min() < 0.1f);
     }
 
-    // Job 4: heart 0 is the big central heart of the rings, and it bursts now and then.
+    // Heart 0 is the big central heart of the rings, and it bursts now and then.
     [Fact]
     public void RingsCentreOnHeartZeroWhichBursts() {
         Pose[] p = At(25);
@@ -41,7 +41,7 @@ public class ChoreoTests {
         Assert.True(burst > 0.99f);
     }
 
-    // Job 5: the grid gathers into the strand while the view swoops, then splits back.
+    // The grid gathers into the strand while the view swoops, then splits back.
     [Fact]
     public void EntwineGathersOntoTheLoopAndSwoops() {
         float swoop;
@@ -56,7 +56,7 @@ public class ChoreoTests {
 
     // ---- cross-fades and palette
 
-    // Job 6: over the last 4.5 s the next scene takes over: the count is the larger scene's, extra hearts
+    // Over the last 4.5 s the next scene takes over: the count is the larger scene's, extra hearts
     // grow in from size 0, hearts arc over the others mid-move, and the palette blends the same way.
     [Fact]
     public void CrossfadeGrowsInArcsOverAndBlendsThePalette() {
@@ -86,7 +86,7 @@ public class ChoreoTests {
 
     // ---- kinds
 
-    // Job 7: seven kinds; kind 0 bursts and glows at least as much, kind 1 kisses, the others do neither.
+    // Seven kinds; kind 0 bursts and glows at least as much, kind 1 kisses, the others do neither.
     [Fact]
     public void KindsBurstKissOrRest() {
         float kiss = 0;
@@ -105,7 +105,7 @@ public class ChoreoTests {
 
     // ---- settings
 
-    // Job 8: a smaller DensityScale gives more hearts; SceneSeconds sets the scene length.
+    // A smaller DensityScale gives more hearts; SceneSeconds sets the scene length.
     [Fact]
     public void SettingsSetDensityAndSceneLength() {
         var dense = new Choreo(ASP, new Settings { DensityScale = 0.5f, SceneSeconds = 10 });

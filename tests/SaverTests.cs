@@ -4,7 +4,7 @@ using Xunit;
 namespace LoveSaver {
 
 public class SaverTests {
-    // Job 2: the real window draws one frame; the pixels read back hold the palette's background and
+    // The real window draws one frame; the pixels read back hold the palette's background and
     // lit hearts.
     [Fact]
     public void OneFrameShowsBackgroundAndHearts() {
