@@ -145,25 +145,25 @@ internal class Choreo {
         // 0 is the central heart.
         int bands = (int)Math.Ceiling((rMax - u0) / step) + 1;
         int n = 1;
-        for (int b = 0; b < bands; b++) {
-            float u = u0 + b * step;
+        for (int band = 0; band < bands; band++) {
+            float u = u0 + band * step;
             n += Math.Max(6, (int)Math.Round(hLen * u / (0.24f * dens)));
         }
         Ensure(n);
-        var p = toB ? this.b : a;
+        var p = toB ? b : a;
         float S = Beat(t);
         p[0].P = drift + new V3(0, 0.02f, 0.20f);
         p[0].R = Q.Axis(new V3(0, 1, 0), 0.5f * Sin(t * 0.5)) * Q.Axis(new V3(1, 0, 0), 0.2f * Sin(t * 0.37));
         p[0].S = 0.34f * (1f + 0.18f * S); p[0].Glow = S; p[0].Calm = 1f;
         int j = 1;
-        for (int b = 0; b < bands; b++) {
-            float u = u0 + b * step;
+        for (int band = 0; band < bands; band++) {
+            float u = u0 + band * step;
             int per = Math.Max(6, (int)Math.Round(hLen * u / (0.24f * dens)));
             // Angular speed is divided by ring length so larger rings move at similar linear
             // speed; odd bands turn the other way.
-            float sp = (0.10f + 0.20f * Hash(b, 7)) / (hLen * u) * (b % 2 == 0 ? 1 : -1);
-            float ph0 = Hash(b, 11);
-            float bt = Beat(t - 0.07f * b);
+            float sp = (0.10f + 0.20f * Hash(band, 7)) / (hLen * u) * (band % 2 == 0 ? 1 : -1);
+            float ph0 = Hash(band, 11);
+            float bt = Beat(t - 0.07f * band);
             float scale = u * (1f + 0.030f * bt);
             for (int m = 0; m < per; m++) {
                 float tang;
@@ -171,7 +171,7 @@ internal class Choreo {
                 p[j].P = drift + c * scale + new V3(0, 0, 0.07f * Sin(tang * 3f + t + m) + 0.25f * bt);
                 // Adds half a turn on reversed rings so hearts face their travel direction.
                 p[j].R = Q.Axis(new V3(0, 0, 1), tang + (sp > 0 ? 0f : 3.14159f) + 0.25f)
-                       * Q.Axis(new V3(0, 1, 0), 0.45f * Sin(t * 0.9 + m * 1.3 + b))
+                       * Q.Axis(new V3(0, 1, 0), 0.45f * Sin(t * 0.9 + m * 1.3 + band))
                        * Q.Axis(new V3(1, 0, 0), -0.4f * bt);
                 p[j].S = 0.10f / dens * (1f + 0.35f * bt) * (0.92f + 0.16f * Hash(j, 9));
                 p[j].Glow = bt; p[j].Calm = 0.65f;
@@ -238,7 +238,7 @@ internal class Choreo {
         var p = toB ? b : a;
         // Hearts go in threes along the loop: two circle it as a twisted strand, the third sits on
         // it.
-        int pairs = (n + 3 - 1) / 3;
+        int groups = (n + 3 - 1) / 3;
 
         float cyc = Mod(lt, CYC);
         float morph = Morph(cyc);
@@ -261,21 +261,21 @@ internal class Choreo {
             pr.Glow = inside ? 0.45f + 0.55f * bt : 0.25f * bt;
             pr.A = 0;
 
-            int pr2 = k % 3, hp = k / 3;
-            float P = (float)hp / pairs;
+            int slot = k % 3, group = k / 3;
+            float P = (float)group / groups;
             float th = (float)(P * 2 * Math.PI + t * 0.22f);
             V3 o = Loop(th, morph, t);
             V3 tang = Loop(th + 0.01f, morph, t) - o;
             V3 T = tang.Norm, h0 = V3.Cross(T, new V3(0, 0, 1)).Norm, h1 = V3.Cross(T, h0);
-            if (pr2 < 2) {
-                float ang = th * 7 + t * 1.3f + pr2 * 3.14159f;
+            if (slot < 2) {
+                float ang = th * 7 + t * 1.3f + slot * 3.14159f;
                 o += (h0 * Cos(ang) + h1 * Sin(ang)) * 0.19f;
             }
             Pose h = default(Pose);
             h.P = new V3(o.X * 1.05f, o.Y, o.Z - 0.15f);
             h.R = Q.Look(tang) * Q.Axis(new V3(0, 0, 1), t * 1.5f + k);
-            h.S = (pr2 < 2 ? 0.13f : 0.11f) / dens;
-            h.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 2.5 + pr2), 4);
+            h.S = (slot < 2 ? 0.13f : 0.11f) / dens;
+            h.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 2.5 + slot), 4);
             h.A = 0;
 
             float at;
