@@ -59,11 +59,10 @@ internal class Choreo {
     /// local 17, blend Smooth(1.5/4.5).
     /// </summary>
     public void Timeline(double t, out int scene, out float local, out float blend) {
-        float len = sceneLen;
-        double c = t / len;
+        double c = t / sceneLen;
         scene = (int)Math.Floor(c) % 3;
-        local = (float)(t - Math.Floor(c) * len);
-        blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+        local = (float)(t - Math.Floor(c) * sceneLen);
+        blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
     }
 
     // ------------------------------------ scene 1: many floats, one heart beat
@@ -170,7 +169,7 @@ internal class Choreo {
                 V3 c = HeartAt(ph0 + sp * t + (float)m / per, out tang);
                 p[j].P = drift + c * scale + new V3(0, 0, 0.07f * Sin(tang * 3f + t + m) + 0.25f * bt);
                 // Adds half a turn on reversed rings so hearts face their travel direction.
-                p[j].R = Q.Axis(new V3(0, 0, 1), tang + (sp > 0 ? 0f : 3.14159f) + 0.25f)
+                p[j].R = Q.Axis(new V3(0, 0, 1), tang + (sp > 0 ? 0f : (float)Math.PI) + 0.25f)
                        * Q.Axis(new V3(0, 1, 0), 0.45f * Sin(t * 0.9 + m * 1.3 + band))
                        * Q.Axis(new V3(1, 0, 0), -0.4f * bt);
                 p[j].S = 0.10f / dens * (1f + 0.35f * bt) * (0.92f + 0.16f * Hash(j, 9));
