@@ -267,7 +267,7 @@ internal class Choreo {
             V3 tang = Loop(th + 0.01f, morph, t) - o;
             V3 T = tang.Norm, h0 = V3.Cross(T, new V3(0, 0, 1)).Norm, h1 = V3.Cross(T, h0);
             if (slot < 2) {
-                float ang = th * 7 + t * 1.3f + slot * 3.14159f;
+                float ang = th * 7 + t * 1.3f + slot * (float)Math.PI;
                 o += (h0 * Cos(ang) + h1 * Sin(ang)) * 0.19f;
             }
             Pose h = default(Pose);
@@ -339,7 +339,7 @@ internal class Choreo {
         for (int i = 0; i < n; i++) {
             // An index that exists in only one scene copies its pose into the other side and takes
             // size 0 there, so it grows in or shrinks out instead of popping.
-            var A = i < na ? a[i] : b[i];   // extras take the other scene's pose and grow in or shrink out
+            var A = i < na ? a[i] : b[i];
             var B = i < nb ? b[i] : a[i];
             float a0 = i < na ? A.S : 0f, b0 = i < nb ? B.S : 0f;
             // Each heart starts its move up to 0.35 of the blend later (Hash in [0,1)), so the
