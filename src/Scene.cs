@@ -358,7 +358,7 @@ internal class Choreo {
         return n;
     }
 
-    // ----------------------------------------------------- per-person spin
+    // ------------------------------------------------------ per-heart spin
     private static readonly float[] KSIZE = { 0.95f, 1.05f, 1.20f, 1.08f, 1.00f, 1.25f, 1.20f };
     private static readonly float[] KWEIGHT = { 0.24f, 0.17f, 0.12f, 0.11f, 0.12f, 0.12f, 0.12f };
     private static readonly V3[] FLIP_AXES = {
